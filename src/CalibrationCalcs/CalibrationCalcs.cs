@@ -138,7 +138,7 @@ namespace CalibrationCalcs
         /// All runs must have the same length and the same intended load at each index, because
         /// later steps align runs by index.
         /// </summary>
-        public (List<List<RawDataPoint>>, LoadUnits) RawData
+        public (List<List<RawDataPoint>> rawData, LoadUnits units) RawData
         {
             get { return _RawData; }
             protected set
@@ -162,7 +162,7 @@ namespace CalibrationCalcs
         public double OutputLoadToReadingRatio;
         public double Resolution;
         public LoadUnits OutputUnits;
-        public (double, LoadUnits) Capacity;
+        public (double capacity, LoadUnits LoadUnits) Capacity;
         #endregion
         #region Optional Input Fields
         public ZeroMethods ZeroMethod = ZeroMethods.MethodA;
@@ -220,7 +220,7 @@ namespace CalibrationCalcs
             }
         }
         private (List<List<DataPoint>>, LoadUnits) _ReducedData;
-        public (List<List<DataPoint>>, LoadUnits) ReducedData
+        public (List<List<DataPoint>> dataSets, LoadUnits units) ReducedData
         {
             get { return _ReducedData; }
             protected set
@@ -249,7 +249,7 @@ namespace CalibrationCalcs
             }
         }
         private (List<(double, double)>, LoadUnits) _MeanReadings;
-        public (List<(double, double)>, LoadUnits) MeanReadings
+        public (List<(double load, double reading)> readings, LoadUnits units) MeanReadings
         {
             get { return _MeanReadings; }
             protected set
@@ -750,7 +750,7 @@ namespace CalibrationCalcs
         /// <summary>
         /// Deviation means the actual reading minus the fitted reading. Null readings stay null.
         /// </summary>
-        protected (List<(double, double?)>, LoadUnits) CalculateDeviations((List<(double, double?)>, LoadUnits) data, CalibrationCoefficients coeffs)
+        protected (List<(double nominal, double? deviation)> deviations, LoadUnits units) CalculateDeviations((List<(double, double?)>, LoadUnits) data, CalibrationCoefficients coeffs)
         {
             return (data.Item1.Select(x => (x.Item1, x.Item2 == null ? null : x.Item2 - CalculateFittedCurve(coeffs, x.Item1, coeffs.units))).ToList(), data.Item2);
         }

@@ -1,0 +1,31 @@
+using CalibrationCalcs;
+using Xunit;
+using static CalibrationCalcs.CalibrationCalcs;
+
+namespace CalibrationCalcs.Tests;
+
+public class DataReductionTests
+{
+    private static double Rounded(double reading) => Math.Round(reading / 0.00001) * 0.00001;
+
+    [Fact]
+    public void ZeroMethodsTemperatureCompensationAndRoundingReduceTheReadings()
+    {
+        // The first run's last zero is at 25 °C: the points before it take temperatures between 23 °C and 25 °C.
+        var runs = SampleRuns.Runs();
+        runs[0][14] = runs[0][14] with { temperatureC = 25 };
+        double topTemperature = 23 + 2.0 * 10 / 11;
+        double factor = 1 / (1 - (23 - topTemperature) * 0.00027);
+
+        var methodA = SampleRuns.Calibrate(runs, PoundForce, zeroMethod: ZeroMethods.MethodA).ReducedData.dataSets[0];
+        var methodB = SampleRuns.Calibrate(runs, PoundForce, zeroMethod: ZeroMethods.MethodB).ReducedData.dataSets[0];
+
+        // Method A measures from the last zero; Method B also takes the whole drift of the zero that
+        // follows (0.00017) from the last point before it, measured from the re-zero before 20000.
+        Assert.Equal(Rounded(1.64604 * factor), methodA[10].reading!.Value, 12);
+        Assert.Equal(Rounded((1.64604 - 0.00017) * factor), methodB[10].reading!.Value, 12);
+        // A lone point between two zeros takes half of their drift (0.00009): 0.032985 rounds to even.
+        Assert.Equal(0.03303, methodA[0].reading!.Value, 12);
+        Assert.Equal(0.03298, methodB[0].reading!.Value, 12);
+    }
+}
