@@ -20,6 +20,18 @@ public class RecalibrationTests
     }
 
     [Fact]
+    public void PreviousCoefficientsInOtherUnitsGiveTheSameRecalDates()
+    {
+        const double newtonsPerPound = 4.4482216152605;
+        var inNewtons = (new CalibrationCoefficients(new[] { 0, 0.00000823 / newtonsPerPound }, new[] { 0, 121500 * newtonsPerPound }, Newtons), new DateOnly(2022, 8, 14));
+
+        var calcs = SampleRuns.Calibrate(SampleRuns.Runs(), PoundForce, inNewtons);
+
+        Assert.Equal(new DateOnly(2023, 12, 20), calcs.ClassARecalDates[1]);
+        Assert.Equal(new DateOnly(2023, 9, 8), calcs.ClassAARecalDates[1]);
+    }
+
+    [Fact]
     public void NoDriftIsCappedAtTwoYearsWithoutARequestedDate()
     {
         var fitted = SampleRuns.Calibrate(SampleRuns.Runs(), PoundForce).FittedCurveCoefficients[0];

@@ -479,7 +479,7 @@ namespace CalibrationCalcs
         {
             (List<List<DataPointWithTemperatures>>, LoadUnits) temp = (new List<List<DataPointWithTemperatures>>(), OutputUnits);
             var tmp = ReduceData((from x in ConvertUnits(data, OutputUnits).Item1 select (from y in x select (y.intendedLoad, y.reading)).ToList()).ToList(), zeroMethod);
-            List<List<RawDataPointWithLoads>> loadsConverted = ConvertUnits(data, data.Item2).Item1;
+            List<List<RawDataPointWithLoads>> loadsConverted = ConvertUnits(data, OutputUnits).Item1;
             for (int i = 0; i < loadsConverted.Count(); i++)
             {
                 temp.Item1.Add(new List<DataPointWithTemperatures>());
@@ -752,7 +752,7 @@ namespace CalibrationCalcs
         /// </summary>
         protected (List<(double nominal, double? deviation)> deviations, LoadUnits units) CalculateDeviations((List<(double, double?)>, LoadUnits) data, CalibrationCoefficients coeffs)
         {
-            return (data.Item1.Select(x => (x.Item1, x.Item2 == null ? null : x.Item2 - CalculateFittedCurve(coeffs, x.Item1, coeffs.units))).ToList(), data.Item2);
+            return (data.Item1.Select(x => (x.Item1, x.Item2 == null ? null : x.Item2 - CalculateFittedCurve(coeffs, x.Item1, data.Item2))).ToList(), data.Item2);
         }
         #endregion
 
