@@ -8,7 +8,6 @@ public class InputCheckTests
 {
     private static void AssertRejected(string message, Action<List<List<RawDataPointWithLoads>>> change)
     {
-        static (double, LoadUnits) Same((double, LoadUnits) input) => input;
         var runs = SampleRuns.Runs();
         change(runs);
         var error = Assert.Throws<ArgumentException>(() => SampleRuns.Calibrate(runs, PoundForce));
