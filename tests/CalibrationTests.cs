@@ -13,7 +13,7 @@ public class CalibrationTests
         var calcs = SampleRuns.Calibrate(SampleRuns.Runs(), PoundForce);
         double[] loads = { 4000, 20000, 40000, 60000, 80000, 100000, 120000, 140000, 160000, 180000, 200000 };
 
-        Assert.Equal(PoundForce, calcs.ReducedData.units);
+        Assert.Equal(PoundForce, calcs.ReducedData.Item2);
         Assert.All(calcs.ReducedData.dataSets, run => Assert.Equal(loads, run.Select(x => x.load), (a, b) => Math.Abs(a - b) < 1e-6));
         Assert.Equal(loads.Length, calcs.MeanReadings.readings.Count);
         Assert.Equal(calcs.ReducedData.dataSets.Average(run => run[10].reading!.Value), calcs.MeanReadings.readings[10].reading, 12);
@@ -43,7 +43,7 @@ public class CalibrationTests
         Assert.Equal((2 * calcs.SpecificForceStandardDeviation + 0.00001) * calcs.OutputLoadToReadingRatio, calcs.SpecificForceLLF, 9);
         Assert.Equal(28.072, calcs.SpecificForceLLF, 3);
 
-        Assert.Equal(calcs.MeanReadings.readings.Average(x => x.load / x.reading), calcs.OutputLoadToReadingRatio, 9);
+        Assert.Equal(calcs.MeanReadings.readings.Average(x => x.Item1 / x.reading), calcs.OutputLoadToReadingRatio, 9);
         Assert.Equal(121336.8, calcs.OutputLoadToReadingRatio, 1);
         Assert.Equal(calcs.OutputLoadToReadingRatio * 0.00001, calcs.Resolution, 12);
         Assert.Equal(200000, calcs.UpperForceRange, 6);

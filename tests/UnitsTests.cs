@@ -12,9 +12,9 @@ public class UnitsTests
         var inPounds = SampleRuns.Calibrate(SampleRuns.Runs(), PoundForce);
         var inNewtons = SampleRuns.Calibrate(SampleRuns.Runs(), Newtons);
 
-        Assert.Equal(Newtons, inNewtons.ReducedData.units);
+        Assert.Equal(Newtons, inNewtons.ReducedData.Item2);
         Assert.Equal(17792.9, inNewtons.ReducedData.dataSets[0][0].load, 1);
-        Assert.Equal(889644.3, inNewtons.MeanReadings.readings[10].load, 1);
+        Assert.Equal(889644.3, inNewtons.MeanReadings.readings[10].Item1, 1);
         Assert.Equal(889644.3, inNewtons.UpperForceRange, 1);
         Assert.Equal(inPounds.SpecificForceLLF * 4.4482216152605, inNewtons.SpecificForceLLF, 6);
         Assert.Equal(inPounds.FittedCurveClassALowerForceRanges[1].Item1!.Value * 4.4482216152605, inNewtons.FittedCurveClassALowerForceRanges[1].Item1!.Value, 4);

@@ -138,7 +138,7 @@ namespace CalibrationCalcs
         /// All runs must have the same length and the same intended load at each index, because
         /// later steps align runs by index.
         /// </summary>
-        public (List<List<RawDataPoint>> rawData, LoadUnits units) RawData
+        public (List<List<RawDataPoint>> rawData, LoadUnits) RawData
         {
             get { return _RawData; }
             protected set
@@ -220,7 +220,7 @@ namespace CalibrationCalcs
             }
         }
         private (List<List<DataPoint>>, LoadUnits) _ReducedData;
-        public (List<List<DataPoint>> dataSets, LoadUnits units) ReducedData
+        public (List<List<DataPoint>> dataSets, LoadUnits) ReducedData
         {
             get { return _ReducedData; }
             protected set
@@ -249,7 +249,7 @@ namespace CalibrationCalcs
             }
         }
         private (List<(double, double)>, LoadUnits) _MeanReadings;
-        public (List<(double load, double reading)> readings, LoadUnits units) MeanReadings
+        public (List<(double, double reading)> readings, LoadUnits) MeanReadings
         {
             get { return _MeanReadings; }
             protected set
