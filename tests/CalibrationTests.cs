@@ -7,6 +7,8 @@ namespace CalibrationCalcs.Tests;
 
 public class CalibrationTests
 {
+    private static (double, LoadUnits) ToLoad((double, LoadUnits) input) => (input.Item1 * 1000, input.Item2);
+
     [Fact]
     public void AppliedLoadsGiveTheFullSetOfResults()
     {
@@ -55,7 +57,6 @@ public class CalibrationTests
     {
         // The reference reads 0.5 at zero, drifts to 0.51 by the last zero and reads 0.2 % high; Method B
         // takes the drift out again, so each load is 1.002 times the intended load.
-        static (double, LoadUnits) ToLoad((double, LoadUnits) input) => (input.Item1 * 1000, input.Item2);
         var runs = SampleRuns.Readings.Select(readings => SampleRuns.Loads.Select((load, i) =>
         {
             double drift = i < 4 ? 0 : load == 0 ? 0.01 : 0.01 * (i - 4) / 9;
@@ -77,5 +78,42 @@ public class CalibrationTests
         // The instrument's own zero returns at -0.00019, which Method B adds back in full at the top load.
         Assert.Equal(Math.Round((1.64546 / 1.002 + 0.00019) / 0.00001) * 0.00001, calcs.ReducedData.dataSets[2][10].reading!.Value, 12);
         Assert.Equal(4, calcs.FittedCurveLLFs.Count);
+    }
+
+    [Fact]
+    public void ReducedPointsPairTheLoadCorrectedReadingsWithTheIntendedLoad()
+    {
+        // The reference reads 0.2 % high; the instrument reads 0.0002 per kN of the load actually applied.
+        double[] loads = { 0, 1000, 2000, 3000, 4000, 5000, 6000, 7000, 8000, 9000, 10000, 0 };
+        var runs = Enumerable.Range(0, 3).Select(run => loads.Select(load =>
+            new RawDataPoint(1.002 * load / 1000, load, Math.Round(0.0002 * 1.002 * load + (load == 0 ? 0 : (run - 1) * 0.00001), 5), 20,
+                ToLoad, ToLoad, SampleRuns.NoUncertainty, SampleRuns.NoUncertainty, SampleRuns.NoTemperatureUncertainty)).ToList()).ToList();
+
+        var calcs = new ASTME74CalibrationCalcs("", InstrumentTypes.LoadCell, LoadDirections.Compression, Modes.Ascending,
+            ZeroMethods.MethodA, ZeroMethods.MethodA, 0.00001, (runs, KiloNewtons), KiloNewtons, false,
+            new DateOnly(2023, 8, 14), null, null, 0.00027, false, 20, (10000, KiloNewtons));
+
+        Assert.Equal(5010, calcs.RawLoadData.Item1[0][5].load!.Value, 6);
+        Assert.All(calcs.ReducedData.dataSets, run => Assert.Equal(loads[1..^1], run.Select(x => x.load), (a, b) => Math.Abs(a - b) < 1e-6));
+        Assert.Equal(0.0002, calcs.FittedCurveCoefficients[0].ACoefficients[1], 8);
+    }
+
+    [Fact]
+    public void TheMaximumOrderOfFitDoesNotDependOnTheOutputUnits()
+    {
+        var runs = SampleRuns.Runs(SampleRuns.Loads, (load, i, run) => load == 0 ? 0 : 8.2e-6 * load + 2e-18 * Math.Pow(load, 3) + (run - 1) * 0.00001);
+
+        Assert.Equal(5, SampleRuns.Calibrate(runs, PoundForce, zeroMethod: ZeroMethods.MethodA).MaximumOrderOfFit);
+        Assert.Equal(5, SampleRuns.Calibrate(runs, Newtons, zeroMethod: ZeroMethods.MethodA).MaximumOrderOfFit);
+    }
+
+    [Fact]
+    public void TheLowerForceLimitsAreNoLowerThanTheSmallestLoadApplied()
+    {
+        var calcs = SampleRuns.Calibrate(SampleRuns.Runs(SampleRuns.Loads, (load, i, run) => 8.2e-6 * load), PoundForce);
+
+        Assert.Equal(1.2195, calcs.FittedCurveLLFs[0], 4);
+        Assert.Equal(4000, calcs.FittedCurveClassALowerForceRanges[0].Item1!.Value, 6);
+        Assert.Equal(4000, calcs.FittedCurveClassAALowerForceRanges[0].Item1!.Value, 6);
     }
 }

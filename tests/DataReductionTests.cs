@@ -28,4 +28,19 @@ public class DataReductionTests
         Assert.Equal(0.03303, methodA[0].reading!.Value, 12);
         Assert.Equal(0.03298, methodB[0].reading!.Value, 12);
     }
+
+    [Fact]
+    public void MethodBSpreadsNoDriftBetweenZerosThatReadTheSame()
+    {
+        // The zero moves from 0 to 0.0001 before the first load and then holds, so each run's zeros read 0, 0.0001, 0.0001.
+        double[] loads = { 0, 20000, 0, 40000, 60000, 80000, 100000, 120000, 140000, 160000, 180000, 200000, 0 };
+        var runs = SampleRuns.Runs(loads, (load, i, run) => i == 0 ? 0 : 8.2e-6 * load + 0.0001 + (load == 0 ? 0 : (run - 1) * 0.00001));
+
+        var methodA = SampleRuns.Calibrate(runs, PoundForce, zeroMethod: ZeroMethods.MethodA).ReducedData.dataSets[0];
+        var methodB = SampleRuns.Calibrate(runs, PoundForce, zeroMethod: ZeroMethods.MethodB).ReducedData.dataSets[0];
+
+        Assert.Equal(200000, methodB[9].load, 6);
+        Assert.Equal(1.63999, methodA[9].reading!.Value, 12);
+        Assert.Equal(methodA[9].reading!.Value, methodB[9].reading!.Value, 12);
+    }
 }

@@ -32,7 +32,7 @@ public class PerformanceMetricsTests
         Assert.Equal(200000, top.Item1, 6);
 
         var nonLinearity = calcs.NonLinearity.Item1;
-        Assert.Equal(Math.Abs(means[2].reading - means[2].Item1 * top.reading / top.Item1) / top.Item1, nonLinearity[2].Item2!.Value, 15);
+        Assert.Equal(Math.Abs(means[2].reading - means[2].Item1 * top.reading / top.Item1) / top.reading, nonLinearity[2].Item2!.Value, 15);
         Assert.All(nonLinearity.Skip(10), x => Assert.Null(x.Item2));
 
         var hysteresis = calcs.Hysteresis.Item1;

@@ -23,6 +23,11 @@ internal static class SampleRuns
     internal static List<List<RawDataPointWithLoads>> Runs() =>
         Readings.Select(run => Loads.Select((load, i) => Point(load, load, run[i], load == 0 ? 23 : null)).ToList()).ToList();
 
+    // Three runs of the given loads, each reading worked out from the load, its index and the run (0, 1, 2) and
+    // rounded to the readability.
+    internal static List<List<RawDataPointWithLoads>> Runs(double[] loads, Func<double, int, int, double> reading) =>
+        Enumerable.Range(0, 3).Select(run => loads.Select((load, i) => Point(load, load, Math.Round(reading(load, i, run), 5), load == 0 ? 23 : null)).ToList()).ToList();
+
     // The program's calibration, with the output units, previous coefficients and requested date to vary.
     internal static ASTME74CalibrationCalcs Calibrate(List<List<RawDataPointWithLoads>> runs, ForceUnits outputUnits,
         (CalibrationCoefficients, DateOnly)? previousCoefficients = null, DateOnly? requestedRecalDate = null,

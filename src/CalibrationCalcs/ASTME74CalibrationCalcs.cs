@@ -111,7 +111,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         CalculateAllStandardDeviations();
         CalculateAllLLFs();
         CalculateAllRecalDatesAndForceRanges();
-        MaximumOrderOfFit = CalculateMaximumOrderOfFit(ReducedData, Capacity.capacity, Resolution);
+        MaximumOrderOfFit = CalculateMaximumOrderOfFit(ReducedData, UpperForceRange, Resolution);
     }
 
     protected void CalculateAllStandardDeviations()
@@ -141,8 +141,8 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         UpperForceRange = ConvertUnits(Capacity.capacity, Capacity.LoadUnits, OutputUnits);
         for (int i = 1; i <= FittedCurveDeviations.Count; i++)
         {
-            // The minimum mean reading is passed as the smallest applied force.
-            var retVal = CalculateRecalDatesAndForceRanges(FittedCurveLLFs[i-1], Readability, OutputLoadToReadingRatio, MeanReadings.readings.Select(x=>x.reading).Min(),FittedCurveValues[i-1], CurrentCalDate,RequestedRecalDate,PreviousCoefficients);
+            // The minimum mean load is passed as the smallest applied force.
+            var retVal = CalculateRecalDatesAndForceRanges(FittedCurveLLFs[i-1], Readability, OutputLoadToReadingRatio, MeanReadings.readings.Select(x=>x.Item1).Min(),FittedCurveValues[i-1], CurrentCalDate,RequestedRecalDate,PreviousCoefficients);
             FittedCurveClassALowerForceRanges.Add(retVal.classALowerForceRange);
             FittedCurveClassAALowerForceRanges.Add(retVal.classAALowerForceRange);
             ClassARecalDates.Add(retVal.classARecalDate);

@@ -75,7 +75,7 @@ namespace CalibrationCalcs
         }
         public record DataPointWithTemperatures(double load, double? reading, double? temperatureC, Converter<(double, LoadUnits), (double, LoadUnits)> GetForceUncertainty, Converter<(double, LoadUnits), (double, LoadUnits)> GetElectricalUncertainty, Converter<(double, TempUnits), (double, LoadUnits)> GetTemperatureUncertainty)
         {
-            public double load { get; init; } = load; //Reference reading converted to input unit load
+            public double load { get; init; } = load; //Intended load in output units
             public double? reading { get; init; } = reading;
             public double? temperatureC { get; init; } = temperatureC;
             public Converter<(double, LoadUnits), (double, LoadUnits)> GetForceUncertainty { get; init; } = GetForceUncertainty;
@@ -485,7 +485,7 @@ namespace CalibrationCalcs
                 temp.Item1.Add(new List<DataPointWithTemperatures>());
                 for (int j = 0; j < loadsConverted[i].Count(); j++)
                 {
-                    temp.Item1[i].Add(new DataPointWithTemperatures((double)loadsConverted[i][j].load!, tmp[i][j].Item2, loadsConverted[i][j].temperatureC, loadsConverted[i][j].GetForceUncertainty, loadsConverted[i][j].GetElectricalUncertainty, loadsConverted[i][j].GetTemperatureUncertainty));
+                    temp.Item1[i].Add(new DataPointWithTemperatures(loadsConverted[i][j].intendedLoad, tmp[i][j].Item2, loadsConverted[i][j].temperatureC, loadsConverted[i][j].GetForceUncertainty, loadsConverted[i][j].GetElectricalUncertainty, loadsConverted[i][j].GetTemperatureUncertainty));
                 }
             }
             (List<List<DataPoint>>, LoadUnits) n = (new List<List<DataPoint>>(), OutputUnits);
@@ -552,7 +552,7 @@ namespace CalibrationCalcs
 
         /// <summary>
         /// Measures each ascending point against the straight line from the origin through the
-        /// maximum-load mean. The deviation is divided by the maximum load. Descending points get
+        /// maximum-load mean. The deviation is divided by the reading at maximum load. Descending points get
         /// null. Exactly one point may sit at the maximum load, because Single throws otherwise.
         /// </summary>
         protected (List<(double, double?)>, LoadUnits) CalculateNonLinearity((List<(double, double)>, LoadUnits) data, LoadUnits units)
@@ -563,7 +563,7 @@ namespace CalibrationCalcs
             int AscendingMaximumLoadIndex = data.Item1.FindIndex(x => x.Item1 == maxLoad);
             for (int i = 0; i < data.Item1.Count; i++)
             {
-                output.Item1.Add((ConvertUnits(data.Item1[i].Item1, data.Item2, units), (i <= AscendingMaximumLoadIndex ? Math.Abs(data.Item1[i].Item2 - data.Item1[i].Item1 * AscendingITotalPR) / maxLoad : null)));
+                output.Item1.Add((ConvertUnits(data.Item1[i].Item1, data.Item2, units), (i <= AscendingMaximumLoadIndex ? Math.Abs(data.Item1[i].Item2 - data.Item1[i].Item1 * AscendingITotalPR) / data.Item1[AscendingMaximumLoadIndex].Item2 : null)));
             }
             return output;
         }
@@ -828,8 +828,8 @@ namespace CalibrationCalcs
                                 // Otherwise the drift grows linearly from 0 at the first reading
                                 // to the full amount at the last. For example, with three readings
                                 // and a drift of 0.3, the shares are 0, 0.15 and 0.3.
-                                if (totalReadings == 1) zeroDrift = (output[i][nextIndex].Item2 - output[i][lastIndex].Item2) / 2;
-                                else zeroDrift = (output[i][nextIndex].Item2 - output[i][lastIndex].Item2) * (readingsDone - 1) / (double)(totalReadings - 1);
+                                if (totalReadings == 1) zeroDrift = output[i][nextIndex].Item2 / 2;
+                                else zeroDrift = output[i][nextIndex].Item2 * (readingsDone - 1) / (double)(totalReadings - 1);
                                 //Subtract the interpolated zero drift from the current point
                                 finalOutput[i].Add((output[i][j].Item1, output[i][j].Item2 - zeroDrift));
                             }
