@@ -478,8 +478,8 @@ namespace CalibrationCalcs
         protected (List<List<DataPoint>>, LoadUnits) ReduceDataPointsConvertUnitsAndCorrectTemperature((List<List<RawDataPointWithLoads>>, LoadUnits) data, ZeroMethods zeroMethod, bool compensateTemperature, double compensationTemperatureC, double thermalCoefficient)
         {
             (List<List<DataPointWithTemperatures>>, LoadUnits) temp = (new List<List<DataPointWithTemperatures>>(), OutputUnits);
-            var tmp = ReduceData((from x in ConvertUnits(data, OutputUnits).Item1 select (from y in x select (y.intendedLoad, y.reading)).ToList()).ToList(), zeroMethod);
             List<List<RawDataPointWithLoads>> loadsConverted = ConvertUnits(data, OutputUnits).Item1;
+            var tmp = ReduceData((from x in loadsConverted select (from y in x select (y.intendedLoad, y.reading)).ToList()).ToList(), zeroMethod);
             for (int i = 0; i < loadsConverted.Count(); i++)
             {
                 temp.Item1.Add(new List<DataPointWithTemperatures>());
