@@ -108,6 +108,15 @@ public class CalibrationTests
     }
 
     [Fact]
+    public void RunsOfFiveLoadsTestOnlyTheOrdersTheirMeanPointsCanFit()
+    {
+        double[] loads = { 0, 40000, 80000, 120000, 160000, 200000, 0 };
+        var runs = SampleRuns.Runs(loads, (load, i, run) => load == 0 ? 0 : 8.2e-6 * load + 2e-18 * Math.Pow(load, 3) + (run - 1) * 0.00001);
+
+        Assert.Equal(3, SampleRuns.Calibrate(runs, PoundForce).MaximumOrderOfFit);
+    }
+
+    [Fact]
     public void TheLowerForceLimitsAreNoLowerThanTheSmallestLoadApplied()
     {
         var calcs = SampleRuns.Calibrate(SampleRuns.Runs(SampleRuns.Loads, (load, i, run) => 8.2e-6 * load), PoundForce);

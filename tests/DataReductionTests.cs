@@ -43,4 +43,15 @@ public class DataReductionTests
         Assert.Equal(1.63999, methodA[9].reading!.Value, 12);
         Assert.Equal(methodA[9].reading!.Value, methodB[9].reading!.Value, 12);
     }
+
+    [Fact]
+    public void AReadabilityOf0LeavesTheReadingsTheBandAndTheDriftUnrounded()
+    {
+        var calcs = SampleRuns.Calibrate(SampleRuns.Runs(), PoundForce, RecalibrationTests.Previous, readability: 0);
+
+        Assert.Equal(0.032985, calcs.ReducedData.dataSets[0][0].reading!.Value, 12);
+        Assert.Equal(1.6467148, calcs.SEBOutput!.Value, 7);
+        // The drift at 0.00001 readability gives 2023-12-20.
+        Assert.Equal(new DateOnly(2023, 12, 16), calcs.ClassARecalDates[1]);
+    }
 }

@@ -6,7 +6,7 @@ namespace CalibrationCalcs.Tests;
 
 public class RecalibrationTests
 {
-    private static readonly (CalibrationCoefficients, DateOnly) Previous =
+    internal static readonly (CalibrationCoefficients, DateOnly) Previous =
         (new CalibrationCoefficients(new[] { 0, 0.00000823 }, new[] { 0, 121500.0 }, PoundForce), new DateOnly(2022, 8, 14));
 
     [Fact]

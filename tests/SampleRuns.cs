@@ -28,11 +28,11 @@ internal static class SampleRuns
     internal static List<List<RawDataPointWithLoads>> Runs(double[] loads, Func<double, int, int, double> reading) =>
         Enumerable.Range(0, 3).Select(run => loads.Select((load, i) => Point(load, load, Math.Round(reading(load, i, run), 5), load == 0 ? 23 : null)).ToList()).ToList();
 
-    // The program's calibration, with the output units, previous coefficients and requested date to vary.
+    // The program's calibration, with the output units, previous coefficients, requested date and readability to vary.
     internal static ASTME74CalibrationCalcs Calibrate(List<List<RawDataPointWithLoads>> runs, ForceUnits outputUnits,
         (CalibrationCoefficients, DateOnly)? previousCoefficients = null, DateOnly? requestedRecalDate = null,
-        ZeroMethods zeroMethod = ZeroMethods.MethodB, Modes mode = Modes.Ascending) =>
-        new("", InstrumentTypes.LoadCell, LoadDirections.Compression, mode, zeroMethod, 0.00001, (runs, PoundForce),
+        ZeroMethods zeroMethod = ZeroMethods.MethodB, Modes mode = Modes.Ascending, double readability = 0.00001) =>
+        new("", InstrumentTypes.LoadCell, LoadDirections.Compression, mode, zeroMethod, readability, (runs, PoundForce),
             outputUnits, false, new DateOnly(2023, 8, 14), requestedRecalDate, previousCoefficients, 0.00027, true, 23,
             (200000, PoundForce));
 }

@@ -162,9 +162,9 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         if (previousCoefficients.HasValue)
         {
             // Drift per point is the deviation against the previous coefficients, rounded to whole
-            // readability steps, converted to force and divided by the nominal load, so it is a
-            // fraction of the load.
-            var percentChanges = CalculateDeviations((curveValues.values.Select(x=>(x.nominal,(double?)x.value)).ToList(),curveValues.units),previousCoefficients.Value.Coefs).deviations.Select(x=>Math.Round(Math.Abs(x.deviation.Value)/readability)*readability*forceToReadingRatio/x.nominal).ToList();
+            // readability steps (unrounded for a readability of 0), converted to force and divided
+            // by the nominal load, so it is a fraction of the load.
+            var percentChanges = CalculateDeviations((curveValues.values.Select(x=>(x.nominal,(double?)x.value)).ToList(),curveValues.units),previousCoefficients.Value.Coefs).deviations.Select(x=>(readability == 0 ? Math.Abs(x.deviation.Value) : Math.Round(Math.Abs(x.deviation.Value)/readability)*readability)*forceToReadingRatio/x.nominal).ToList();
             try
             {
                 // The interval scales the days since the previous recal date by stability over the
@@ -288,7 +288,8 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         // With fewer than 5 loads per run the order is the run count minus one and no F test is
         // done.
         if (reducedData.value[0].Count < 5) return reducedData.value.Count - 1;
-        for (int order = 1; order <= Math.Min(5, reducedData.value[0].Count - 1); order++)
+        // Each order keeps at least one degree of freedom over the mean points, as CFactor needs.
+        for (int order = 1; order <= Math.Min(5, meanPoints.Count - 2); order++)
         {
             var coefs = CalculateCoefficients((meanPoints.Select(x => ((double?)x.load, x.reading)).ToList(), reducedData.units), order,false,false);
             var deviations = CalculateDeviations((meanPoints, reducedData.units), coefs);
@@ -299,10 +300,9 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         }
 
         int maxOrder = 5;
-        // Starting from order 5, the highest order whose deviation ratio to the order below passes
-        // the C factor is kept; order 1 is returned when none pass. Orders above the ones fitted
-        // would index past the lists, so runs need at least 6 loads.
-        for (maxOrder = 5; maxOrder > 1; maxOrder--)
+        // Starting from the highest order fitted, the highest order whose deviation ratio to the
+        // order below passes the C factor is kept; order 1 is returned when none pass.
+        for (maxOrder = standardDeviations.Count; maxOrder > 1; maxOrder--)
         {
             if (standardDeviations[maxOrder - 2] / standardDeviations[maxOrder - 1] > cFactors[maxOrder - 1])
             {

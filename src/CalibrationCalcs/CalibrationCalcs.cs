@@ -450,6 +450,8 @@ namespace CalibrationCalcs
                             // onward and is shifted back to absolute run positions.
                             int lastIndex = data.Item1[i].GetRange(0, j + 1).FindLastIndex(x => (x.temperatureC != null));
                             int nextIndex = data.Item1[i].GetRange(j, data.Item1[i].Count - j).FindIndex(x => (x.temperatureC != null)) + j;
+                            // No point with a temperature before or after this one.
+                            if (lastIndex < 0 || nextIndex < j) throw new ArgumentException("Missing Temperature Data");
                             // The interpolation weight counts only non-null readings, matching the
                             // way MethodB zero interpolation weights points. For example, 20 °C
                             // and 22 °C with one of two readings done gives 21 °C.
@@ -500,6 +502,8 @@ namespace CalibrationCalcs
         protected (List<List<DataPoint>>, LoadUnits) RoundData((List<List<DataPoint>>, LoadUnits) data, double readability)
         {
             var output = data;
+            // A readability of 0 leaves the readings as they are.
+            if (readability == 0) return output;
             for (int i = 0; i < data.Item1.Count; i++)
             {
                 for (int j = 0; j < data.Item1[i].Count; j++)
@@ -646,7 +650,7 @@ namespace CalibrationCalcs
             if (E == 0) return ((new List<(double, double?)>(), data.Item2), null, null);
             for (int i = 0; i < readingAndLoads.Count; i++) output.Add((readingAndLoads[i].Item1, (forceArray[i] - E * diffractionLines[i]) / E * 100));
             OutputPrecent = Q * 100;
-            SEBOutput = (Math.Round(E / readability) * readability);
+            SEBOutput = readability == 0 ? E : (Math.Round(E / readability) * readability);
             return ((output, data.Item2), SEBOutput, OutputPrecent);
         }
         #endregion
