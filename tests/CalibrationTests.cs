@@ -9,6 +9,9 @@ public class CalibrationTests
 {
     private static (double, LoadUnits) ToLoad((double, LoadUnits) input) => (input.Item1 * 1000, input.Item2);
 
+    // Readings with a cubic term, 0.00001 apart from run to run, for the maximum order of fit.
+    private static double Cubic(double load, int i, int run) => load == 0 ? 0 : 8.2e-6 * load + 2e-18 * Math.Pow(load, 3) + (run - 1) * 0.00001;
+
     [Fact]
     public void AppliedLoadsGiveTheFullSetOfResults()
     {
@@ -101,7 +104,7 @@ public class CalibrationTests
     [Fact]
     public void TheMaximumOrderOfFitDoesNotDependOnTheOutputUnits()
     {
-        var runs = SampleRuns.Runs(SampleRuns.Loads, (load, i, run) => load == 0 ? 0 : 8.2e-6 * load + 2e-18 * Math.Pow(load, 3) + (run - 1) * 0.00001);
+        var runs = SampleRuns.Runs(SampleRuns.Loads, Cubic);
 
         Assert.Equal(5, SampleRuns.Calibrate(runs, PoundForce, zeroMethod: ZeroMethods.MethodA).MaximumOrderOfFit);
         Assert.Equal(5, SampleRuns.Calibrate(runs, Newtons, zeroMethod: ZeroMethods.MethodA).MaximumOrderOfFit);
@@ -111,7 +114,7 @@ public class CalibrationTests
     public void RunsOfFiveLoadsTestOnlyTheOrdersTheirMeanPointsCanFit()
     {
         double[] loads = { 0, 40000, 80000, 120000, 160000, 200000, 0 };
-        var runs = SampleRuns.Runs(loads, (load, i, run) => load == 0 ? 0 : 8.2e-6 * load + 2e-18 * Math.Pow(load, 3) + (run - 1) * 0.00001);
+        var runs = SampleRuns.Runs(loads, Cubic);
 
         Assert.Equal(3, SampleRuns.Calibrate(runs, PoundForce).MaximumOrderOfFit);
     }

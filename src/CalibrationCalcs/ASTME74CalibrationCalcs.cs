@@ -164,7 +164,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
             // Drift per point is the deviation against the previous coefficients, rounded to whole
             // readability steps (unrounded for a readability of 0), converted to force and divided
             // by the nominal load, so it is a fraction of the load.
-            var percentChanges = CalculateDeviations((curveValues.values.Select(x=>(x.nominal,(double?)x.value)).ToList(),curveValues.units),previousCoefficients.Value.Coefs).deviations.Select(x=>(readability == 0 ? Math.Abs(x.deviation.Value) : Math.Round(Math.Abs(x.deviation.Value)/readability)*readability)*forceToReadingRatio/x.nominal).ToList();
+            var percentChanges = CalculateDeviations((curveValues.values.Select(x=>(x.nominal,(double?)x.value)).ToList(),curveValues.units),previousCoefficients.Value.Coefs).deviations.Select(x=>RoundToReadability(Math.Abs(x.deviation.Value), readability)*forceToReadingRatio/x.nominal).ToList();
             try
             {
                 // The interval scales the days since the previous recal date by stability over the

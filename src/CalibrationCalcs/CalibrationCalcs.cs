@@ -502,18 +502,25 @@ namespace CalibrationCalcs
         protected (List<List<DataPoint>>, LoadUnits) RoundData((List<List<DataPoint>>, LoadUnits) data, double readability)
         {
             var output = data;
-            // A readability of 0 leaves the readings as they are.
-            if (readability == 0) return output;
             for (int i = 0; i < data.Item1.Count; i++)
             {
                 for (int j = 0; j < data.Item1[i].Count; j++)
                 {
                     // Null readings are left null. The new DataPoint replaces the list element in
                     // place, so the lists passed in are modified.
-                    if (output.Item1[i][j].reading != null) output.Item1[i][j] = new DataPoint(output.Item1[i][j].load, Math.Round((double)output.Item1[i][j].reading! / readability) * readability, output.Item1[i][j].GetForceUncertainty, output.Item1[i][j].GetElectricalUncertainty, output.Item1[i][j].GetTemperatureUncertainty);
+                    if (output.Item1[i][j].reading != null) output.Item1[i][j] = new DataPoint(output.Item1[i][j].load, RoundToReadability((double)output.Item1[i][j].reading!, readability), output.Item1[i][j].GetForceUncertainty, output.Item1[i][j].GetElectricalUncertainty, output.Item1[i][j].GetTemperatureUncertainty);
                 }
             }
             return output;
+        }
+
+        /// <summary>
+        /// Rounds to the nearest multiple of the readability; a readability of 0 leaves the value as
+        /// it is.
+        /// </summary>
+        protected static double RoundToReadability(double value, double readability)
+        {
+            return readability == 0 ? value : Math.Round(value / readability) * readability;
         }
         #endregion
 
@@ -650,7 +657,7 @@ namespace CalibrationCalcs
             if (E == 0) return ((new List<(double, double?)>(), data.Item2), null, null);
             for (int i = 0; i < readingAndLoads.Count; i++) output.Add((readingAndLoads[i].Item1, (forceArray[i] - E * diffractionLines[i]) / E * 100));
             OutputPrecent = Q * 100;
-            SEBOutput = readability == 0 ? E : (Math.Round(E / readability) * readability);
+            SEBOutput = RoundToReadability(E, readability);
             return ((output, data.Item2), SEBOutput, OutputPrecent);
         }
         #endregion
