@@ -625,22 +625,22 @@ namespace CalibrationCalcs
             // loads.
             output.Add((0, null));
             double maxForceApplied = readingAndLoads.Max(point => point.Item1);
-            double[] diffractionLines = (from point in readingAndLoads select point.Item1 / maxForceApplied).ToArray();
-            double[] forceArray = (from point in readingAndLoads select point.Item2).ToArray();
+            double[] normalisedLoads = (from point in readingAndLoads select point.Item1 / maxForceApplied).ToArray();
+            double[] readingsArray = (from point in readingAndLoads select point.Item2).ToArray();
             double Q = Double.MaxValue;
             double E = 0;
             for (int i = 0; i < readingAndLoads.Count; i++)
             {
                 for (int j = 1 + i; j < readingAndLoads.Count; j++)
                 {
-                    if (i != j && diffractionLines[i] + diffractionLines[j] != 0)
+                    if (i != j && normalisedLoads[i] + normalisedLoads[j] != 0)
                     {
                         double qtemp = 0;
-                        double Ptemp = (forceArray[i] + forceArray[j]) / (diffractionLines[i] + diffractionLines[j]);
+                        double Ptemp = (readingsArray[i] + readingsArray[j]) / (normalisedLoads[i] + normalisedLoads[j]);
                         if (Ptemp == 0) continue;
                         for (int k = 0; k < readingAndLoads.Count; k++)
                         {
-                            double qtemp2 = (forceArray[k] - Ptemp * diffractionLines[k]) / Ptemp;
+                            double qtemp2 = (readingsArray[k] - Ptemp * normalisedLoads[k]) / Ptemp;
                             // This keeps the worst signed deviation for this candidate slope,
                             // compared by magnitude.
                             if (Math.Abs(qtemp2) > Math.Abs(qtemp)) qtemp = qtemp2;
@@ -655,7 +655,7 @@ namespace CalibrationCalcs
             }
             // When no pair gives a usable slope, an empty band and null values are returned.
             if (E == 0) return ((new List<(double, double?)>(), data.Item2), null, null);
-            for (int i = 0; i < readingAndLoads.Count; i++) output.Add((readingAndLoads[i].Item1, (forceArray[i] - E * diffractionLines[i]) / E * 100));
+            for (int i = 0; i < readingAndLoads.Count; i++) output.Add((readingAndLoads[i].Item1, (readingsArray[i] - E * normalisedLoads[i]) / E * 100));
             OutputPrecent = Q * 100;
             SEBOutput = RoundToReadability(E, readability);
             return ((output, data.Item2), SEBOutput, OutputPrecent);
