@@ -74,7 +74,7 @@ class Program
         // The stopwatch brackets only this constructor, so the printed time covers just the work
         // the constructor does. capacity is the largest intended load of the first run,
         // 200000, paired with the runs' unit.
-        var testCalcs = new ASTME74CalibrationCalcs("", InstrumentTypes.LoadCell, LoadDirections.Compression, Modes.Ascending, ZeroMethods.MethodB, 0.00001, reps_with_units, PoundForce, false, new DateOnly(2023, 8, 14), new DateOnly(2024, 8, 14), null, 0.00027, true, compensationTemperatureC: 23, capacity: (reps_with_units.reps[0].ToList().Select(x => x.intendedLoad).ToList().Max(), reps_with_units.Item2));
+        var testCalcs = new ASTME74CalibrationCalcs("", InstrumentTypes.LoadCell, LoadDirections.Compression, Modes.Ascending, ZeroMethods.MethodB, 0.00001, reps_with_units, PoundForce, false, new DateOnly(2023, 8, 14), new DateOnly(2024, 8, 14), null, 0.00027, true, compensationTemperatureC: 23, capacity: (reps_with_units.reps[0].Select(x => x.intendedLoad).Max(), reps_with_units.Item2));
         stopwatch.Stop();
 
         var outputs = testCalcs.ReducedData;

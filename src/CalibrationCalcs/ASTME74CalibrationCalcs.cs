@@ -39,7 +39,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         // Raw loads without a reference use Method A for the reference zero.
         ReferenceZeroMethod = ZeroMethods.MethodA;
         Readability = readability;
-        RawData = (data.rawData.Select(x => x.Select(y => new RawDataPoint(y.load, y.intendedLoad, y.reading, y.temperatureC, KeepUnits, KeepUnits, y.GetForceUncertainty, y.GetElectricalUncertainty, y.GetTemperatureUncertainty)).ToList()).ToList(), (LoadUnits)data.units);
+        RawData = (data.rawData.Select(x => x.Select(y => new RawDataPoint(y.load, y.intendedLoad, y.reading, y.temperatureC, KeepUnits, KeepUnits, y.GetForceUncertainty, y.GetElectricalUncertainty, y.GetTemperatureUncertainty)).ToList()).ToList(), data.units);
         OutputUnits = outputUnits;
         RequestedRecalDate = requestedRecalDate;
         PreviousCoefficients = previousCoefficients;
@@ -48,7 +48,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         TemperatureCompensation = temperatureCompensation;
         ForceCurveThroughZero = forceCurveThroughZero;
         CompensationTemperatureC = compensationTemperatureC;
-        Capacity = (capacity.load, (LoadUnits)capacity.units);
+        Capacity = (capacity.load, capacity.units);
 
         foreach (var sample in RawData.rawData)
         {
@@ -79,7 +79,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         ZeroMethod = zeroMethod;
         ReferenceZeroMethod = referenceZeroMethod;
         Readability = readability;
-        RawData = (data.rawData, (LoadUnits)data.units);
+        RawData = (data.rawData, data.units);
         OutputUnits = outputUnits;
         RequestedRecalDate = requestedRecalDate;
         PreviousCoefficients = previousCoefficients;
@@ -88,7 +88,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         TemperatureCompensation = temperatureCompensation;
         ForceCurveThroughZero = forceCurveThroughZero;
         CompensationTemperatureC = compensationTemperatureC;
-        Capacity = (capacity.load, (LoadUnits)capacity.units);
+        Capacity = (capacity.load, capacity.units);
         
         foreach (var sample in data.rawData)
         {
@@ -229,7 +229,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
                         aaRange = (Math.Max(curveValues.values[index + 1].nominal, aaRange.Item1!.Value), true);
                         recalDateAA = requestedReCalDate;
                     }
-                    catch (ArgumentException e)
+                    catch (ArgumentException)
                     {
                         aaRange = (null, true);
                         recalDateAA = null;
@@ -279,7 +279,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         double resolution)
     {
         var flattendedData = reducedData.value.SelectMany(x => x).ToList();
-        var periodicLoads = flattendedData.Select(y => y.load).ToList().Distinct().ToList();
+        var periodicLoads = flattendedData.Select(y => y.load).Distinct().ToList();
         List<(double load, double? reading)> meanPoints = periodicLoads
             .Select(x => (x, flattendedData.Where(y => y.load == x).Select(z => z.reading).Average())).ToList();
 
@@ -299,7 +299,7 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
             cFactors.Add(cFactor);
         }
 
-        int maxOrder = 5;
+        int maxOrder;
         // Starting from the highest order fitted, the highest order whose deviation ratio to the
         // order below passes the C factor is kept; order 1 is returned when none pass.
         for (maxOrder = standardDeviations.Count; maxOrder > 1; maxOrder--)
@@ -325,10 +325,9 @@ public class ASTME74CalibrationCalcs : CalibrationCalcs
         {
             foreach (var point in curve)
             {
-                var localPoint = point;
-                if (localPoint.deviation != null)
+                if (point.deviation != null)
                 {
-                    sum += Math.Pow(localPoint.deviation.Value, 2);
+                    sum += Math.Pow(point.deviation.Value, 2);
                     count++;
                 }
             }

@@ -352,8 +352,8 @@ namespace CalibrationCalcs
             }
             // The average of load/reading over the mean points. Multiplied by Readability, it
             // gives resolution in load units.
-            OutputLoadToReadingRatio = (from x in MeanReadings.Item1 select x.Item1 / x.Item2).ToList().Average();
-            Resolution = (OutputLoadToReadingRatio) * Readability;
+            OutputLoadToReadingRatio = (from x in MeanReadings.Item1 select x.Item1 / x.Item2).Average();
+            Resolution = OutputLoadToReadingRatio * Readability;
         }
 
         /// <summary>
@@ -745,7 +745,7 @@ namespace CalibrationCalcs
 
         protected (List<(double, double)>, LoadUnits) CalculateFittedCurve(double[] coeffs, List<double> loads, LoadUnits units)
         {
-            return (loads.Select(x => (x, (double)Polynomial.Evaluate(x, Array.ConvertAll(coeffs, i => (double)i)))).ToList(), units);
+            return (loads.Select(x => (x, Polynomial.Evaluate(x, coeffs))).ToList(), units);
         }
 
         /// <summary>
@@ -755,7 +755,7 @@ namespace CalibrationCalcs
         protected double CalculateFittedCurve(CalibrationCoefficients coeffs, double load, LoadUnits units)
         {
             //convert units to fitted curve units
-            return (double)Polynomial.Evaluate(ConvertUnits(load, units, coeffs.units), Array.ConvertAll(coeffs.ACoefficients, x => (double)x));
+            return Polynomial.Evaluate(ConvertUnits(load, units, coeffs.units), coeffs.ACoefficients);
         }
 
         /// <summary>
