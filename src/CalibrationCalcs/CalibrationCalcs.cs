@@ -490,7 +490,7 @@ namespace CalibrationCalcs
                     temp.Item1[i].Add(new DataPointWithTemperatures(loadsConverted[i][j].intendedLoad, tmp[i][j].Item2, loadsConverted[i][j].temperatureC, loadsConverted[i][j].GetForceUncertainty, loadsConverted[i][j].GetElectricalUncertainty, loadsConverted[i][j].GetTemperatureUncertainty));
                 }
             }
-            (List<List<DataPoint>>, LoadUnits) n = (new List<List<DataPoint>>(), OutputUnits);
+            (List<List<DataPoint>>, LoadUnits) n;
             if (compensateTemperature) n = CompensateTemperature(temp, compensationTemperatureC, thermalCoefficient);
             else n = (temp.Item1.Select(x => x.Select(y => new DataPoint(y.load, y.reading, y.GetForceUncertainty, y.GetElectricalUncertainty, y.GetTemperatureUncertainty)).ToList()).ToList(), temp.Item2);
             // ReducedData rejects zero loads, so they must be removed before assignment.
